@@ -7,5 +7,13 @@ namespace xyss_lanucher_54
     /// </summary>
     public partial class App : Application
     {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            //命令行参数就是渠道参数
+            var window = new MainWindow(string.Join(" ", e.Args));
+            window.Show();
+            window.StartLaunch(VersionCheck.ZipVersion());
+        }
     }
 }

@@ -6,6 +6,10 @@ namespace xyss_lanucher_54
 {
     public partial class VersionCheck
     {
+        //启动器版本文件 和 已安装的游戏压缩包版本文件
+        public static readonly string exeFile = AppDomain.CurrentDomain.BaseDirectory + "exe_version.json";
+        public static readonly string versionFile = AppDomain.CurrentDomain.BaseDirectory + "zip_version.json";
+
         //记录玩家当前版本号
         public static int ZipVersion()
         {

@@ -1,4 +1,4 @@
-using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.IO;
@@ -17,7 +17,7 @@ namespace xyss_lanucher_54
             int siz = game.Read(bytes, 0, size);
             while (siz > 0)
             {
-                crcProvider.Update(bytes, 0, siz);
+                crcProvider.Update(new ArraySegment<byte>(bytes, 0, siz));
                 siz = game.Read(bytes, 0, size);
             }
 
