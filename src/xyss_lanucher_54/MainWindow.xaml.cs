@@ -54,6 +54,7 @@ namespace xyss_lanucher_54
             content.Width = ratio * 800;
             content.Height = ratio * 450;
             InitParam(args);
+            webView.Source = new Uri(GetLoginUrl());
         }
         private void InitParam(string args) {
             download_complete = false;
