@@ -6,7 +6,7 @@ namespace xyss_lanucher_54
     public class LogMgr
     {
         //日志文件 放在exe旁边
-        public static readonly string logFile = AppDomain.CurrentDomain.BaseDirectory + "log.txt";
+        public static readonly string logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.txt");
         private static readonly object locker = new object();
 
         public static void Info(string msg)

@@ -7,8 +7,8 @@ namespace xyss_lanucher_54
     public partial class VersionCheck
     {
         //启动器版本文件 和 已安装的游戏压缩包版本文件
-        public static readonly string exeFile = AppDomain.CurrentDomain.BaseDirectory + "exe_version.json";
-        public static readonly string versionFile = AppDomain.CurrentDomain.BaseDirectory + "zip_version.json";
+        public static readonly string exeFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "exe_version.json");
+        public static readonly string versionFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zip_version.json");
 
         //记录玩家当前版本号
         public static int ZipVersion()
@@ -31,10 +31,12 @@ namespace xyss_lanucher_54
 
         public static void UpdateZipVersion()
         {
+            File.WriteAllText(versionFile, JsonSerialize(new VersionData { version = TypeDefine.zip_version.ToString() }));
         }
 
         public static void UpdateExeVersion(int ver)
         {
+            File.WriteAllText(exeFile, JsonSerialize(new VersionData { version = ver.ToString() }));
         }
 
 
@@ -56,6 +58,13 @@ namespace xyss_lanucher_54
         public class VersionData
         {
             public string version;
+        }
+
+        // JSON序列化
+        private static string JsonSerialize<T>(T value)
+        {
+            JavaScriptSerializer Serializer = new JavaScriptSerializer();
+            return Serializer.Serialize(value);
         }
 
         // JSON返序列化

@@ -63,6 +63,14 @@ namespace xyss_lanucher_54
                     //文件路径
                     var newFile = floder + entry.Name;
 
+                    // 文件夹条目只创建文件夹
+                    Directory.CreateDirectory(Path.GetDirectoryName(newFile));
+                    if (entry.IsDirectory)
+                    {
+                        entry = iterator.GetNextEntry();
+                        continue;
+                    }
+
                     // 根据文件路径创建文件
                     fileStream = File.Create(newFile);
 

@@ -24,6 +24,28 @@ namespace xyss_lanucher_54.Tests
         }
 
         [Fact]
+        public void NeedNewVer_IsTrueUntilUpdateZipVersionWritesTheVersionFile()
+        {
+            File.Delete(VersionCheck.versionFile);
+            Assert.True(VersionCheck.NeedNewVer());
+
+            VersionCheck.UpdateZipVersion();
+
+            Assert.False(VersionCheck.NeedNewVer());
+        }
+
+        [Fact]
+        public void ExeVersion_IsOneWithoutFileAndReadsBackUpdateExeVersion()
+        {
+            File.Delete(VersionCheck.exeFile);
+            Assert.Equal(1, VersionCheck.ExeVersion());
+
+            VersionCheck.UpdateExeVersion(7);
+
+            Assert.Equal(7, VersionCheck.ExeVersion());
+        }
+
+        [Fact]
         public void HttpFileExist_IsTrueForServedFileAndFalseFor404()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
