@@ -35,6 +35,7 @@ namespace xyss_lanucher_54
         private const string remoteZipPath = "http://cdn.gameres.example/qr03/cn/pc/w54/w54_pc_{0}.zip";
         private const string originZipPath = "http://cdn.gameres.example/qr03/cn/pc/w54/w54_pc.zip";
         private const int maxCheckZip = 10;
+        private const int maxDownloadRetry = 10;
         private bool download_complete;
         private const string login_url = "https://login.gamesdk.example/pcsdk/";
         private const string redirect_url = "https://www.gameportal.example";
@@ -109,7 +110,7 @@ namespace xyss_lanucher_54
         public delegate void SetProgressBar_dg(double value);
 
 
-        public void DownloadHttpFile(string http_url, string save_url, Action OnFileDown)
+        public void DownloadHttpFile(string http_url, string save_url, Action OnFileDown, int retry = 0)
         {
             WebResponse response = null;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(http_url);
@@ -139,7 +140,7 @@ namespace xyss_lanucher_54
                 response.Close();
                 request.Abort();
                 request = (HttpWebRequest)WebRequest.Create(http_url);
-                request.AddRange((int)lStartPos);
+                request.AddRange(lStartPos);
                 fileStream.Seek(lStartPos, SeekOrigin.Current);
             }
             else
@@ -159,7 +160,14 @@ namespace xyss_lanucher_54
                 response?.Close();
                 request.Abort();
                 File.Delete(save_url);
-                DownloadHttpFile(http_url, save_url, OnFileDown);
+                //有限次重试，之后提示并退出
+                if (retry < maxDownloadRetry)
+                {
+                    DownloadHttpFile(http_url, save_url, OnFileDown, retry + 1);
+                    return;
+                }
+                MessageBox.Show("文件下载超时，请重新下载!");
+                Environment.Exit(0);
                 return;
             }
 
@@ -235,8 +243,9 @@ namespace xyss_lanucher_54
                     VersionCheck.UpdateZipVersion();
 
                 GameCheck();
-                string param = "";
-                RealStartGame(param);
+                //已登录则带上登录的secret启动，否则等待登录
+                if (last_enter_url != null)
+                    TryStartGame(last_enter_url);
             }
             else
             {
@@ -410,8 +419,9 @@ namespace xyss_lanucher_54
             else
             {
                 GameCheck();
-                string param = "";
-                RealStartGame(param);
+                //已登录则带上登录的secret启动，否则等待登录
+                if (last_enter_url != null)
+                    TryStartGame(last_enter_url);
             }
         }
 

@@ -13,6 +13,11 @@ namespace xyss_lanucher_54
         //记录玩家当前版本号
         public static int ZipVersion()
         {
+            if (File.Exists(versionFile))
+            {
+                var curVer = JsonDeserialize<VersionData>(File.ReadAllText(versionFile));
+                return Convert.ToInt32(curVer.version);
+            }
             return TypeDefine.zip_version;
         }
 

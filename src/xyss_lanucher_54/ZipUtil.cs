@@ -60,8 +60,10 @@ namespace xyss_lanucher_54
 
                 while (entry != null && entry.Name != "")
                 {
-                    //文件路径
-                    var newFile = floder + entry.Name;
+                    //文件路径，不得超出目标文件夹
+                    var newFile = Path.GetFullPath(floder + entry.Name);
+                    if (!newFile.StartsWith(Path.GetFullPath(floder)))
+                        throw new IOException("entry outside folder " + entry.Name);
 
                     // 文件夹条目只创建文件夹
                     Directory.CreateDirectory(Path.GetDirectoryName(newFile));

@@ -32,6 +32,10 @@ namespace xyss_lanucher_54.Tests
             VersionCheck.UpdateZipVersion();
 
             Assert.False(VersionCheck.NeedNewVer());
+
+            // an older installed package needs the new one
+            File.WriteAllText(VersionCheck.versionFile, "{\"version\":\"0\"}");
+            Assert.True(VersionCheck.NeedNewVer());
         }
 
         [Fact]
