@@ -10,18 +10,18 @@ namespace xyss_lanucher_54
         public static void GetCRC(string file)
         {
             int size = 1024;
-            FileStream game = new FileStream(file, FileMode.Open);
+            FileStream stream = new FileStream(file, FileMode.Open);
             var crcProvider = new Crc32();
 
             byte[] bytes = new byte[size];
-            int siz = game.Read(bytes, 0, size);
-            while (siz > 0)
+            int count = stream.Read(bytes, 0, size);
+            while (count > 0)
             {
-                crcProvider.Update(new ArraySegment<byte>(bytes, 0, siz));
-                siz = game.Read(bytes, 0, size);
+                crcProvider.Update(new ArraySegment<byte>(bytes, 0, count));
+                count = stream.Read(bytes, 0, size);
             }
 
-            game.Close();
+            stream.Close();
 
             LogMgr.Info(crcProvider.Value.ToString("X8"));
         }
@@ -30,13 +30,13 @@ namespace xyss_lanucher_54
         public delegate void OnUnpack (bool success);
         public delegate void OnSetValue(long value);
 
-        public static void Unpack(string file, string floder, System.Windows.Controls.ProgressBar pbDown, OnSetValue onSetValue = null, OnUnpack onUnpack = null)
+        public static void Unpack(string file, string folder, System.Windows.Controls.ProgressBar pbDown, OnSetValue onSetValue = null, OnUnpack onUnpack = null)
         {
             new System.Threading.Thread(() =>
             {
                 Stream stream = null;
                 FileStream fileStream = null;
-                UnpackImplement(file, ref stream, ref fileStream, floder, pbDown,  onSetValue, onUnpack);
+                UnpackImplement(file, ref stream, ref fileStream, folder, pbDown, onSetValue, onUnpack);
 
                 if (stream != null)
                     stream.Close();
@@ -46,7 +46,7 @@ namespace xyss_lanucher_54
             }).Start();
         }
 
-         private static void UnpackImplement(string file, ref Stream stream, ref FileStream fileStream, string floder, System.Windows.Controls.ProgressBar pbDown, OnSetValue onSetValue, OnUnpack onUnpack)
+        private static void UnpackImplement(string file, ref Stream stream, ref FileStream fileStream, string folder, System.Windows.Controls.ProgressBar pbDown, OnSetValue onSetValue, OnUnpack onUnpack)
         {
             try
             {
@@ -61,8 +61,8 @@ namespace xyss_lanucher_54
                 while (entry != null && entry.Name != "")
                 {
                     //文件路径，不得超出目标文件夹
-                    var newFile = Path.GetFullPath(floder + entry.Name);
-                    if (!newFile.StartsWith(Path.GetFullPath(floder)))
+                    var newFile = Path.GetFullPath(folder + entry.Name);
+                    if (!newFile.StartsWith(Path.GetFullPath(folder)))
                         throw new IOException("entry outside folder " + entry.Name);
 
                     // 文件夹条目只创建文件夹
