@@ -12,7 +12,7 @@ namespace xyss_lanucher_54
             try
             {
                 req.Method = WebRequestMethods.Http.Head;
-                using ((HttpWebResponse)req.GetResponse())
+                using (req.GetResponse())
                 {
                     return true;
                 }
