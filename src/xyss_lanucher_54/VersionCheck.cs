@@ -23,13 +23,10 @@ namespace xyss_lanucher_54
 
         public static int ExeVersion()
         {
-            
             if (File.Exists(exeFile))
             {
-                var data = File.ReadAllText(exeFile);
-                var curVer = JsonDeserialize<VersionData>(data);
-                var ver = Convert.ToInt32(curVer.version);
-                return ver;
+                var curVer = JsonDeserialize<VersionData>(File.ReadAllText(exeFile));
+                return Convert.ToInt32(curVer.version);
             }
             return 1;
         }
@@ -68,16 +65,16 @@ namespace xyss_lanucher_54
         // JSON序列化
         private static string JsonSerialize<T>(T value)
         {
-            JavaScriptSerializer Serializer = new JavaScriptSerializer();
-            return Serializer.Serialize(value);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            return serializer.Serialize(value);
         }
 
         // JSON返序列化
         private static T JsonDeserialize<T>(string jsonValue)
         {
-            JavaScriptSerializer Serializer = new JavaScriptSerializer();
-            Serializer.MaxJsonLength = Int32.MaxValue;
-            return Serializer.Deserialize<T>(jsonValue);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            serializer.MaxJsonLength = Int32.MaxValue;
+            return serializer.Deserialize<T>(jsonValue);
         }
     }
 }
