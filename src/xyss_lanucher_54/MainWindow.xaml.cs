@@ -77,7 +77,7 @@ namespace xyss_lanucher_54
             result.Append("&gameid=YOUR_GAME_ID");
             return result.ToString();
         }
-        private void Web_Navigated(object sender, CoreWebView2NavigationStartingEventArgs e)
+        private void Web_NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
             if (e.Uri == null) return;
             TryStartGame(e.Uri.ToString());
