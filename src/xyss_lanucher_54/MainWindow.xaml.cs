@@ -107,9 +107,6 @@ namespace xyss_lanucher_54
             DownLoadCheck(version);
         }
 
-        public delegate void SetProgressBar_dg(double value);
-
-
         public void DownloadHttpFile(string http_url, string save_url, Action OnFileDown, int retry = 0)
         {
             WebResponse response = null;
@@ -232,7 +229,7 @@ namespace xyss_lanucher_54
 
         void StartSetProgressBar(long value)
         {
-            this.Dispatcher.Invoke(new SetProgressBar_dg(SetProgressBar), new object[] { value });
+            this.Dispatcher.Invoke(new ProgressBarSetter(SetProgressBar), new object[] { value });
         }
 
         void OnFileUnpack(bool success)
