@@ -21,7 +21,7 @@ namespace xyss_lanucher_54
     public partial class MainWindow {
         public delegate void ProgressBarSetter(double value);
 
-        Timer aTimer = null;
+        Timer updateTimer = null;
         private double lastValue = 0;
         private double currentValue = 0;
         private int M100 = 1024 * 1024 * 100;
@@ -329,15 +329,15 @@ namespace xyss_lanucher_54
 
         void StartUpdate()
         {
-            aTimer = new Timer(500);
-            aTimer.Elapsed += Update;
-            aTimer.AutoReset = true;
-            aTimer.Enabled = true;
+            updateTimer = new Timer(500);
+            updateTimer.Elapsed += Update;
+            updateTimer.AutoReset = true;
+            updateTimer.Enabled = true;
         }
 
         void StopUpdate()
         {
-            aTimer.Enabled = false;
+            updateTimer.Enabled = false;
             speedText.Dispatcher.Invoke(() =>
             {
                 speedText.Content = "正在安装...";
