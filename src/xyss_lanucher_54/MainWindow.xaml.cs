@@ -368,10 +368,10 @@ namespace xyss_lanucher_54
                 value /= 1024;
                 count++;
             }
-            return string.Format(format, value, GetFlag(count));
+            return string.Format(format, value, GetUnit(count));
         }
 
-        private string GetFlag(int count)
+        private string GetUnit(int count)
         {
             switch (count)
             {
