@@ -73,7 +73,7 @@ namespace xyss_lanucher_54
             var result = new StringBuilder(login_url);
             result.Append("?redirect=");
             result.Append(redirect_url);
-            //游戏IDT
+            //游戏ID
             result.Append("&gameid=YOUR_GAME_ID");
             return result.ToString();
         }
